@@ -110,10 +110,8 @@ namespace GenerateDataRowContainerClass
 			System.IO.MemoryStream MStream = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(lcXml));
 
 			// *** Create the Generator and load the configuration			
-			Gen = new Westwind.Tools.DataRowContainerGenerator();
-			// Load replaces Gen through the ref parameter; on failure Gen stays a fresh default
-			// instance, not the previous settings.
-			if (!Gen.Load(ref Gen,MStream))
+			Westwind.Tools.DataRowContainerGenerator loGen = new Westwind.Tools.DataRowContainerGenerator();
+			if (!loGen.Load(ref loGen,MStream))
 			{
 				MessageBox.Show("File " + FileName + " has an invalid configuration format.\r\n" +
 					"Please re-generate the file.","Generator",
@@ -122,6 +120,7 @@ namespace GenerateDataRowContainerClass
 				return null;
 			}
 			MStream.Close();
+			Gen = loGen;
 
 			// *** Keep a List of last used files
 			if (Config.LastFiles.Contains(FileName.ToLower()))

@@ -142,9 +142,7 @@ namespace Westwind.Tools
 			if (this.OutputFile != "") 
 			{
 				System.IO.FileStream WriteFile = new System.IO.FileStream(this.OutputFile,System.IO.FileMode.Create,System.IO.FileAccess.Write);
-				// The file is written in the system default code page, while the reader in the
-				// form decodes it as UTF-8; non-ASCII text may not round-trip.
-				byte[] Write = System.Text.Encoding.Default.GetBytes(lcOutput);
+				byte[] Write = System.Text.Encoding.UTF8.GetBytes(lcOutput);
 				WriteFile.Write(Write,0,Write.Length);
 				WriteFile.Close();
 			}
