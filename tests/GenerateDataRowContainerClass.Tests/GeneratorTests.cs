@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using GenerateDataRowContainerClass;
 using Westwind.Tools;
 using Xunit;
 
