@@ -79,28 +79,15 @@ namespace SqlServerStandIn
 			Type = 0;
 			do
 			{
-				if (!ReadFully(Input, lbHeader, 8))
+				if (Input.ReadAtLeast(lbHeader, 8, false) < 8)
 					return null;
 				Type = lbHeader[0];
 				byte[] lbBody = new byte[(lbHeader[2] << 8 | lbHeader[3]) - 8];
-				if (!ReadFully(Input, lbBody, lbBody.Length))
+				if (Input.ReadAtLeast(lbBody, lbBody.Length, false) < lbBody.Length)
 					return null;
 				loMessage.Write(lbBody, 0, lbBody.Length);
 			} while ((lbHeader[1] & 0x01) == 0);
 			return loMessage.ToArray();
-		}
-
-		static bool ReadFully(Stream Input, byte[] Buffer, int Count)
-		{
-			int lnRead = 0;
-			while (lnRead < Count)
-			{
-				int lnNow = Input.Read(Buffer, lnRead, Count - lnRead);
-				if (lnNow == 0)
-					return false;
-				lnRead += lnNow;
-			}
-			return true;
 		}
 
 		/// <summary>
