@@ -128,7 +128,7 @@ namespace GenerateDataRowContainerClass
 			// Paths are stored lower-cased so that the same file opened with different casing
 			// keeps one entry; the most recent goes first and the list is cut back to ten.
 			Config.LastFiles.Insert(0,FileName.ToLower());
-			if (Config.LastFiles.Count > 10)
+			while (Config.LastFiles.Count > 10)
 				Config.LastFiles.RemoveAt(10);
 
 			// *** Update the display
@@ -232,6 +232,8 @@ namespace GenerateDataRowContainerClass
 		/// </summary>
 		private void DataRowCodeGeneratorForm_Load(object sender, System.EventArgs e)
 		{
+			this.Config.Load(ref this.Config);
+
 			// *** If a config file is submitted try to open it
 			if (ConfigFile != "")
 			{
@@ -260,7 +262,6 @@ namespace GenerateDataRowContainerClass
 
 			// The recent-file items are only added here, so files opened later in the session show
 			// up in the menu on the next start.
-			this.Config.Load(ref this.Config);
 			if (this.Config.LastFiles.Count > 0)
 			{
 
@@ -305,7 +306,8 @@ namespace GenerateDataRowContainerClass
 			if (Config.LastFiles.Contains(lcFile))
 				Config.LastFiles.Remove(lcFile);
 			Config.LastFiles.Insert(0,lcFile);
-			
+			while (Config.LastFiles.Count > 10)
+				Config.LastFiles.RemoveAt(10);
 		}
 
 		/// <summary>
@@ -384,11 +386,9 @@ namespace GenerateDataRowContainerClass
 				xtw.Formatting = System.Xml.Formatting.Indented;
 				xtw.IndentChar = ' ';
 				xtw.Indentation = 3;
-				// Serialization errors are swallowed and Error is never set here, so Save always
-				// reports true.
 				oXmlSerializer.Serialize(xtw,this);										
 			} 
-			catch {}
+			catch { Error = true; }
 
 			finally 			
 			{

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows.Forms;
 using Westwind.Tools;
 using Xunit;
 
@@ -47,10 +48,10 @@ namespace GenerateDataRowContainerClass.Tests
 				{
 					loConn.Open();
 					foreach (string lcSql in new[] {
-						"create table wsCustomers (Id int, Name nvarchar(40), Entered datetime, Balance decimal(10,2), Active bit)",
+						"create table wsCustomers (Id int, Name nvarchar(40), Entered datetime, Balance decimal(10,2), Active bit, [Unit Price] money)",
 						"create table wsOrders (OrderId int, CustId int, Amount money)",
 						"create table Log (Message text)",
-						"insert into wsCustomers values (7, 'Zoë', '2024-05-06 07:08:09', 12.5, 1)" })
+						"insert into wsCustomers values (7, 'Zoë', '2024-05-06 07:08:09', 12.5, 1, 2.5)" })
 						new SqlCommand(lcSql, loConn).ExecuteNonQuery();
 				}
 
@@ -81,12 +82,14 @@ namespace GenerateDataRowContainerClass.Tests
 				object loCustomer = Activator.CreateInstance(loType, loRow);
 				Assert.Equal("Zoë", loType.GetProperty("Name").GetValue(loCustomer));
 				Assert.Equal(12.5m, loType.GetProperty("Balance").GetValue(loCustomer));
+				Assert.Equal(2.5m, loType.GetProperty("Unitprice").GetValue(loCustomer));
 
 				loCustomer = Activator.CreateInstance(loType);
 				loType.GetField("UseColumns").SetValue(loCustomer, true);
 				loType.GetMethod("SetDataRow").Invoke(loCustomer, new object[] { loRow });
 				Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), loType.GetProperty("Entered").GetValue(loCustomer));
 				Assert.Equal(true, loType.GetProperty("Active").GetValue(loCustomer));
+				Assert.Equal(2.5m, loType.GetProperty("Unitprice").GetValue(loCustomer));
 
 				// *** File > Load Source File reads the settings back from the end of the file
 				using (GeneratorForm loForm = new GeneratorForm())
@@ -95,6 +98,23 @@ namespace GenerateDataRowContainerClass.Tests
 					Assert.Equal(new[] { lcConnection, "ws", "WebStore.Rows", loGen.OutputFile },
 						new[] { loLoaded.ConnectionString, loLoaded.TablePrefix, loLoaded.Namespace, loLoaded.OutputFile });
 					Assert.Equal(loGen.OutputFile.ToLower(), loForm.Settings.LastFiles[0]);
+
+					// *** A file with a broken settings block is refused, and Generate keeps to the settings shown
+					string lcBroken = Path.Combine(lcFolder, "Broken.cs");
+					File.WriteAllText(lcBroken, "<!-- Start DataRowContainersConfiguration -->\r\n<broken>\r\n<!-- End DataRowContainersConfiguration -->");
+					Timer loCloser = new Timer();
+					loCloser.Interval = 200;
+					loCloser.Tick += delegate
+					{
+						foreach (Form loBox in Application.OpenForms)
+							if (loBox != loForm) { loBox.Close(); break; }
+					};
+					loCloser.Start();
+					loForm.Show();
+					Assert.Null(loForm.OpenConfiguration(lcBroken));
+					((Button) loForm.Controls["btnGenerate"]).PerformClick();
+					loCloser.Stop();
+					Assert.Contains("namespace WebStore.Rows", loForm.Controls["txtGenerated"].Text);
 				}
 			}
 			finally

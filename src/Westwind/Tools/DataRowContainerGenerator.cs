@@ -117,9 +117,9 @@ namespace Westwind.Tools
 			// *** Walk the table list and create classes for each
 			foreach (string lcRow in DatabaseTables) 
 			{
-				// The result of GenerateClass is ignored, so a table whose query fails adds
-				// nothing and generation carries on.
-				this.GenerateClass(lcRow,loCode);
+				// *** A table whose query fails stops generation with its error
+				if (!this.GenerateClass(lcRow,loCode))
+					return null;
 			}
 			
 			// *** Closing namespace bracket
@@ -243,10 +243,9 @@ namespace Westwind.Tools
 
 				// *** create a more flexible name
 				string lcColumnname = Column.ColumnName.ToLower().Replace(" ","");
-				// Column names are lower-cased with spaces removed and the first letter
-				// capitalized, e.g. "Unit Price" becomes Unitprice. Property names and the row
-				// lookups both use this form, which works only because DataTable column lookup
-				// ignores case when it finds no exact match.
+				// Property names are lower-cased with spaces removed and the first letter
+				// capitalized, e.g. "Unit Price" becomes Unitprice; the row lookups use the
+				// column's own name.
 				if (lcColumnname.Length > 1)
 					lcColumnname = lcColumnname.Substring(0,1).ToUpper() + lcColumnname.Substring(1);
 				else
@@ -262,11 +261,11 @@ namespace Westwind.Tools
 				if (this.UseColumns)
 					return (" + lcDataType + ") this.DataRow[this." + lcColumnname + "Column];" + @"
 				else
-					return (" + lcDataType + ") this.DataRow[" + "\"" + lcColumnname + "\"];" + @"
+					return (" + lcDataType + ") this.DataRow[" + "\"" + Column.ColumnName + "\"];" + @"
 			}
 			set 
 			{
-				this.DataRow[" + "\"" + lcColumnname + "\"] = value;" + @"
+				this.DataRow[" + "\"" + Column.ColumnName + "\"] = value;" + @"
 			}
 		}
 
@@ -276,7 +275,7 @@ namespace Westwind.Tools
 
 				// *** Build a Column assignment
 				ColumnCreation.Append(
-					"\t\t\t" + lcColumnname + "Column = this.DataRow.Table.Columns[" + "\"" + lcColumnname + "\"];\r\n");
+					"\t\t\t" + lcColumnname + "Column = this.DataRow.Table.Columns[" + "\"" + Column.ColumnName + "\"];\r\n");
 			}
 
 			// *** complete column assignment creation
