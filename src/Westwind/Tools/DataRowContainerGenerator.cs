@@ -115,10 +115,10 @@ namespace Westwind.Tools
 			this.GenerateDataRowContainer(loCode);
 						
 			// *** Walk the table list and create classes for each
-			foreach (string lcRow in DatabaseTables) 
+			foreach (string lcTable in DatabaseTables) 
 			{
 				// *** A table whose query fails stops generation with its error
-				if (!this.GenerateClass(lcRow,loCode))
+				if (!this.GenerateClass(lcTable,loCode))
 					return null;
 			}
 			
