@@ -346,7 +346,7 @@ namespace GenerateDataRowContainerClass
 	
 
 	/// <summary>
-	/// Simit settings object which provides
+	/// Simple settings object which provides
 	/// default settings and load/save functionality
 	/// as well as a generic mechanism to create
 	/// and process settings.
